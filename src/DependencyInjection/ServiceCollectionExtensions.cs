@@ -99,9 +99,9 @@ public static class ServiceCollectionExtensions
             host.GetRequiredService<IDesktopSettingsSection<DesktopTelemetrySettings>>(),
             host.GetRequiredService<IDesktopUsageSink>(),
             host.GetService<TimeProvider>() ?? TimeProvider.System));
-        // The logger provider is built from the same singleton sink, so log records and usage
-        // events share one destination and one service identity.
-        services.AddSingleton<ILoggerProvider>(host => host.GetRequiredService<IDesktopUsageSink>().AsLoggerProvider());
+        // The logger provider hands errors and above to the same DesktopErrors, resolved the first
+        // time a line is logged, so they are sent through the same sink.
+        services.AddSingleton<ILoggerProvider>(host => new DesktopErrorLoggerProvider(host.GetRequiredService<DesktopErrors>));
 
         // Counts dispatched features through the pipeline's observer list.
         services.AddSingleton<IDispatchObserver>(
