@@ -46,22 +46,34 @@ public sealed class TelemetryApiServer : IDisposable
             }
 
             using var response = context.Response;
-            if (context.Request.HttpMethod != "POST" || context.Request.Url?.AbsolutePath != _logs)
+            try
             {
-                response.StatusCode = 404;
-                continue;
-            }
+                if (context.Request.HttpMethod != "POST" || context.Request.Url?.AbsolutePath != _logs)
+                {
+                    response.StatusCode = 404;
+                    continue;
+                }
 
-            // The records are kept before the answer, so a sender that has its answer finds them.
-            foreach (var log in ReceivedLog.Decode(await ByteString.FromStreamAsync(context.Request.InputStream)))
+                // The records are kept before the answer, so a sender that has its answer finds them.
+                foreach (var log in ReceivedLog.Decode(await ByteString.FromStreamAsync(context.Request.InputStream)))
+                {
+                    Logs.Enqueue(log);
+                    _received(log);
+                }
+
+                // An empty ExportLogsServiceResponse is zero bytes.
+                response.ContentType = "application/x-protobuf";
+                response.ContentLength64 = 0;
+            }
+            catch (ObjectDisposedException)
             {
-                Logs.Enqueue(log);
-                _received(log);
+                // The listener has answered this request itself, as it does a POST without a length.
             }
-
-            // An empty ExportLogsServiceResponse is zero bytes.
-            response.ContentType = "application/x-protobuf";
-            response.ContentLength64 = 0;
+            catch (Exception)
+            {
+                // What can't be decoded is refused, and the stand-in goes on.
+                response.StatusCode = 400;
+            }
         }
     }
 }
