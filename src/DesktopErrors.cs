@@ -57,8 +57,9 @@ internal sealed class DesktopErrors : IAsyncDisposable
         // The process ends after this, so wait a little for the send.
         using var wait = new CancellationTokenSource(CrashWait);
         // Both the token and Wait stop after three seconds, so a slow send cannot hold up the
-        // ending process for long.
-        FlushAsync(wait.Token).Wait(CrashWait);
+        // ending process for long. The send runs on the pool, so its awaits never wait for a
+        // UI thread that is blocked here.
+        Task.Run(() => FlushAsync(wait.Token)).Wait(CrashWait);
     }
 
     /// <summary>Hooks unhandled and unobserved exceptions. Only the first call does anything.</summary>

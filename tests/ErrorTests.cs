@@ -65,7 +65,7 @@ public sealed class ErrorTests
     }
 
     [Fact]
-    public async Task After_Start_a_crash_is_sent_as_critical_and_an_unobserved_task_exception_as_an_error()
+    public async Task After_Start_a_crash_on_the_UI_thread_is_sent_as_critical_and_an_unobserved_task_exception_as_an_error()
     {
         await using var host = new DesktopHost();
         host.Get<IDesktopUsageSharing>().Start();
@@ -74,7 +74,10 @@ public sealed class ErrorTests
         Abandon();
         GC.Collect();
         GC.WaitForPendingFinalizers();
+        var context = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new BlockedUiThread());
         host.Get<DesktopErrors>().ReportCrash(Thrown());
+        SynchronizationContext.SetSynchronizationContext(context);
         var sent = (await host.ReceivedAsync(3)).Skip(1).ToList();
 
         var crash = Assert.Single(sent, log => log.Body == "Unhandled exception");
@@ -92,6 +95,14 @@ public sealed class ErrorTests
         catch (InvalidOperationException thrown)
         {
             return thrown;
+        }
+    }
+
+    /// <summary>A UI thread's context while the thread is blocked, reporting a crash: nothing posted to it runs.</summary>
+    private sealed class BlockedUiThread : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback callback, object? state)
+        {
         }
     }
 
