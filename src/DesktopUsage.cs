@@ -17,6 +17,7 @@ public sealed class DesktopUsage : IDesktopUsageSharing
     private readonly IDesktopSettingsSection<DesktopTelemetrySettings> _section;
     private readonly IDesktopUsageSink _sink;
     private readonly ILogger<DesktopUsage> _logger;
+    private readonly SemaphoreSlim _settingsGate = new(1, 1);
 
     /// <summary>
     /// Internal, so the desktop wires the store, section and sink itself, and callers only go
@@ -75,18 +76,27 @@ public sealed class DesktopUsage : IDesktopUsageSharing
     /// </remarks>
     public async Task ReportStartAsync (CancellationToken cancellationToken)
     {
-        DesktopTelemetrySettings settings = await _store.ReadSectionAsync(_section, cancellationToken);
-
-        // An empty identifier marks an installation whose start was never reported. One is drawn
-        // and persisted even when sharing is declined, so the identifier never changes once the
-        // user accepts later.
-        if (settings.Installation == Guid.Empty)
+        DesktopTelemetrySettings settings;
+        await _settingsGate.WaitAsync(cancellationToken);
+        try
         {
-            settings = settings with { Installation = Guid.NewGuid() };
+            settings = await _store.ReadSectionAsync(_section, cancellationToken);
 
-            // Written before sending, so a failed send does not draw a new identifier at the next
-            // launch. If this write fails, nothing is sent and the next launch draws again.
-            await _store.WriteSectionAsync(_section, settings, cancellationToken);
+            // An empty identifier marks an installation whose start was never reported. One is drawn
+            // and persisted even when sharing is declined, so the identifier never changes once the
+            // user accepts later.
+            if (settings.Installation == Guid.Empty)
+            {
+                settings = settings with { Installation = Guid.NewGuid() };
+
+                // Written before sending, so a failed send does not draw a new identifier at the next
+                // launch. If this write fails, nothing is sent and the next launch draws again.
+                await _store.WriteSectionAsync(_section, settings, cancellationToken);
+            }
+        }
+        finally
+        {
+            _settingsGate.Release();
         }
 
         // No event carries the identifier unless sharing is accepted.
@@ -127,11 +137,18 @@ public sealed class DesktopUsage : IDesktopUsageSharing
     {
         // Read before writing so the identifier survives the change. Declining sharing keeps the
         // identifier, and accepting it again reuses the same one.
-        DesktopTelemetrySettings settings = await _store.ReadSectionAsync(_section, cancellationToken);
+        await _settingsGate.WaitAsync(cancellationToken);
+        try
+        {
+            DesktopTelemetrySettings settings = await _store.ReadSectionAsync(_section, cancellationToken);
 
-        // The read and the write are separate steps. A concurrent ReportStartAsync that draws an
-        // identifier between them could have its identifier overwritten with the empty one read
-        // here.
-        await _store.WriteSectionAsync(_section, settings with { Shares = shares }, cancellationToken);
+            // The read and the write are one step with ReportStartAsync's, so an identifier it
+            // draws is never overwritten with the empty one read here.
+            await _store.WriteSectionAsync(_section, settings with { Shares = shares }, cancellationToken);
+        }
+        finally
+        {
+            _settingsGate.Release();
+        }
     }
 }
