@@ -23,9 +23,9 @@ public static class ServiceCollectionExtensions
     public const string TelemetrySection = "telemetry";
 
     /// <summary>
-    /// Despite its name, this key holds the API base URL used as the sink's destination.
+    /// The key holding the API base URL used as the sink's destination.
     /// </summary>
-    private const string ApiKey = "ApiClient:BaseAddress";
+    private const string BaseAddressKey = "ApiClient:BaseAddress";
     private const string EnvironmentKey = "Observability:Environment";
     private const string Development = "development";
 
@@ -56,7 +56,7 @@ public static class ServiceCollectionExtensions
 
         // A missing, relative or malformed base address yields null rather than throwing, so the
         // rest of the stack still registers; the sink then has no API address.
-        Uri? api = Uri.TryCreate(configuration[ApiKey], UriKind.Absolute, out Uri? uri) ? uri : null;
+        Uri? api = Uri.TryCreate(configuration[BaseAddressKey], UriKind.Absolute, out Uri? uri) ? uri : null;
         // An absent or empty environment value falls back to "development"; a whitespace-only
         // value is kept as given.
         string environment =
