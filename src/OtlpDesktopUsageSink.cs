@@ -53,9 +53,9 @@ internal sealed class OtlpDesktopUsageSink : IDesktopUsageSink
     private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
 
     /// <summary>
-    /// The API the events are sent to.
+    /// The API the events are sent to, or <c>null</c> when there is none.
     /// </summary>
-    public required Uri Api { get; init; }
+    public required Uri? Api { get; init; }
 
     /// <summary>
     /// The application's name.
