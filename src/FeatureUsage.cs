@@ -48,7 +48,7 @@ internal sealed partial class FeatureUsage(IDesktopSettingsStore store,
             _uses.AddOrUpdate(feature, 1, static (_, count) => count + 1);
             // The timer is created only once, under the lock, and the first use arms it; after
             // that it fires every period, and a period with no uses returns early.
-            _timer ??= time.CreateTimer(_ => ((FeatureUsage)_).SendAsync(), this, Period, Period);
+            _timer ??= time.CreateTimer(static state => ((FeatureUsage)state!).SendAsync(), this, Period, Period);
         }
     }
 
@@ -73,17 +73,17 @@ internal sealed partial class FeatureUsage(IDesktopSettingsStore store,
         }
         try
         {
-            var kept = await store.ReadSectionAsync(section, cancellationToken);
+            var telemetry = await store.ReadSectionAsync(section, cancellationToken);
             // Without consent, or without an installation id, the batch is dropped rather than put
             // back, so counts from before consent are never sent.
-            if (!kept.Shares || kept.Installation == Guid.Empty)
+            if (!telemetry.Shares || telemetry.Installation == Guid.Empty)
             {
                 return;
             }
             var settings = await store.ReadAsync(cancellationToken);
             await sink.SendAsync(new FeatureUsageEvent()
             {
-                Installation = kept.Installation,
+                Installation = telemetry.Installation,
                 Channel = settings.UpdateChannel,
                 Uses = new Dictionary<string, int>(counted, StringComparer.Ordinal),
             }, cancellationToken);
